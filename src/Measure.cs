@@ -330,6 +330,54 @@ namespace SoDLoadFix
             foreach (var t in timerList) { t.FrameTicks = 0; t.FrameCalls = 0; }
         }
 
+        // How many of the slowest frames in play a report lists
+        private const int WorstKept = 10;
+
+        // One measured frame: into the arrival's numbers until the arrival has settled, into play's
+        // after that, while a game is running.
+        private static void Record(float dt, long prev, long now)
+        {
+            float ms = dt * 1000f;
+            int gcs = Collections();
+            // The first frame only takes the count, so it never shows a collection.
+            bool collected = lastCollections >= 0 && gcs != lastCollections;
+            lastCollections = gcs;
+            var sd = SessionData.Instance;
+            if (sd == null || !sd.startedGame || arrivedAt == 0) return;
+            if (!settled)
+            {
+                Add(arrivalBucket, ms, dt, collected);
+                double since = Ms(now - arrivedAt) / 1000.0;
+                if (ms >= 100) arrival.Add(Slow(ms, (float)since, prev, now, collected));
+                if (ms >= LongFrameMs) lastLongFrameAt = now;
+                // Settled once a minute has passed with no long frame for QuietSeconds, or at
+                // ArrivalMaxSeconds at the latest.
+                if (since >= ArrivalSeconds && Ms(now - lastLongFrameAt) / 1000.0 >= QuietSeconds || since >= ArrivalMaxSeconds)
+                {
+                    settled = true;
+                    settledAfter = since;
+                    JustSettled = true;
+                }
+                return;
+            }
+            if (sessionStart < 0) sessionStart = Time.unscaledTime;
+            Add(buckets[Fixes.On ? 0 : 1], ms, dt, collected);
+            // The slowest frames, slowest first; a frame faster than all of a full list is left out.
+            if (worst.Count < WorstKept || ms > worst[worst.Count - 1].Ms)
+            {
+                int at = worst.FindIndex(h => h.Ms < ms);
+                worst.Insert(at < 0 ? worst.Count : at, Slow(ms, Time.unscaledTime - sessionStart, prev, now, collected));
+                if (worst.Count > WorstKept) worst.RemoveAt(WorstKept);
+            }
+            Dirty = true;
+        }
+
+        private static Hitch Slow(float ms, float at, long prev, long now, bool collected) => new Hitch
+        {
+            Ms = ms, At = at, Top = TopTimers(3), Logs = LogWatch.Between(prev, now, 3),
+            FixesOn = Fixes.On, Collected = collected
+        };
+
         // Follows the game's load states, so each stage of a load gets its time
         [HarmonyPatch(typeof(CityConstructor), "Update")]
         internal static class StageWatch

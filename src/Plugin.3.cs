@@ -288,6 +288,32 @@ internal static partial class RepeatChecks
     }
     private delegate nint InvokeFn(nint method, nint obj, nint args, ref nint exc);
 
+    // An IL2CPP method info is copied this far: the code address first, then what the runtime reads.
+    private const int MethodInfoSize = 0x58;
+
+    /// <summary>
+    /// Prepares Original's way into the game's own check without passing through the hook again:
+    /// the runtime's il2cpp_runtime_invoke from the game's native library, and a copy of the method
+    /// info whose code address is the original code the detour handed back. Returns null when
+    /// ready, else why not.
+    /// </summary>
+    private static string SafeCall(nint ptrPtr, object detour, MotivePassFn original)
+    {
+        if (!NativeLibrary.TryLoad("GameAssembly", typeof(RepeatChecks).Assembly, null, out nint game)
+            || !NativeLibrary.TryGetExport(game, "il2cpp_runtime_invoke", out nint fn))
+            return "no il2cpp_runtime_invoke";
+        nint code = Marshal.GetFunctionPointerForDelegate(original);
+        if (code == IntPtr.Zero) return "no original code";
+        var bytes = new byte[MethodInfoSize];
+        Marshal.Copy(ptrPtr, bytes, 0, MethodInfoSize);
+        nint copy = Marshal.AllocHGlobal(MethodInfoSize);
+        Marshal.Copy(bytes, 0, copy, MethodInfoSize);
+        Marshal.WriteIntPtr(copy, code);
+        invoke = Marshal.GetDelegateForFunctionPointer<InvokeFn>(fn);
+        safeMethod = copy;
+        return null;
+    }
+
     private static byte Original(nint self, nint rulesRef, nint cit, nint scoreRef, out bool failed)
     {
         failed = false;
