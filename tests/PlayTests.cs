@@ -62,6 +62,7 @@ public sealed class PlayTests : IClassFixture<PlayRuns>
         Assert.Equal(First(runs.Off), First(runs.On));
         Assert.Contains("repeat checks: no direct hook (method not found), using the old way", runs.Options.Out);
         Assert.Contains("repeat checks after arrival: on;", runs.Options.Out);
+        Assert.True(Each(runs.Options) < 2 * Each(runs.On));
     }
 
     [Fact]

@@ -19,7 +19,6 @@ public class CityData : MonoBehaviour
     internal readonly List<NewFloor> floors = new();
     internal readonly List<NewBuilding> buildings = new();
     internal readonly List<Citizen> posters = new();
-    internal NewAddress street;
     internal int doorCount;
 
     public CityData() => Instance = this;
@@ -201,7 +200,7 @@ public class NewRoom : UnityEngine.Object
     internal readonly List<NewDoor> doors = new();
     internal readonly List<Interactable> contents = new();
     internal readonly HashSet<Citizen> occupants = new();
-    internal bool contentLoaded, queuedForContent, shown, geometryLoaded;
+    internal bool contentLoaded, queuedForContent, shown;
 
     public class CullTreeEntry : Il2CppSystem.Object
     {
@@ -307,7 +306,6 @@ public class NewDoor : Il2CppSystem.Object
 
 public class Interactable : Il2CppSystem.Object
 {
-    protected override int NativeSize => 32;
     private const int IdAt = 16;
     public string name;
     internal string kind;

@@ -285,12 +285,12 @@ public class CityConstructor : MonoBehaviour
 
     private static void Streets(CityData cd)
     {
-        cd.street = Address(cd, "Street", null);
-        cd.street.isOutsideAddress = true;
+        var street = Address(cd, "Street", null);
+        street.isOutsideAddress = true;
         int side = (int)Math.Round(Math.Sqrt(cd.cityTiles.Count));
         foreach (var t in cd.cityTiles)
         {
-            t.street = Room(cd, cd.street, null, $"street {t.x},{t.z}",
+            t.street = Room(cd, street, null, $"street {t.x},{t.z}",
                 new Vector3(t.x * TileMetres + 25, RoomHeight / 2, t.z * TileMetres + 37), new Vector3(TileMetres, RoomHeight, 10));
             if (t.x > 0) Door(cd, cd.cityTiles[t.z * side + t.x - 1].street, t.street, new Vector3(t.x * TileMetres, 0, t.z * TileMetres + 37));
             if (t.z > 0) Door(cd, cd.cityTiles[(t.z - 1) * side + t.x].street, t.street, new Vector3(t.x * TileMetres + 25, 0, t.z * TileMetres));
@@ -639,7 +639,6 @@ public class GenerationController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadGeometryRoom(NewRoom room)
     {
-        room.geometryLoaded = true;
         foreach (var n in room.nodes) n.edge = !room.Contains(n.position, -NodeMetres);
     }
 }

@@ -74,7 +74,6 @@ namespace Il2CppSystem.Collections.Generic
             Marshal.WriteInt32(Pointer, Size, 0);
         }
 
-        public bool Contains(T item) => items.Contains(item);
 
         public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => items.GetEnumerator();
 
@@ -102,18 +101,15 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> map = new();
         public int Count => map.Count;
-        public TValue this[TKey key] { get => map[key]; set => map[key] = value; }
+        public TValue this[TKey key] { set => map[key] = value; }
         public bool TryGetValue(TKey key, out TValue value) => map.TryGetValue(key, out value);
-        public bool ContainsKey(TKey key) => map.ContainsKey(key);
         public System.Collections.Generic.Dictionary<TKey, TValue>.Enumerator GetEnumerator() => map.GetEnumerator();
     }
 
     public class HashSet<T> : Object
     {
         private readonly System.Collections.Generic.HashSet<T> set = new();
-        public int Count => set.Count;
         public bool Add(T item) => set.Add(item);
-        public bool Contains(T item) => set.Contains(item);
         public System.Collections.Generic.HashSet<T>.Enumerator GetEnumerator() => set.GetEnumerator();
     }
 }

@@ -29,7 +29,6 @@ namespace UnityEngine
         private static bool Alive(Object o) => o is not null && !o.Own.destroyed;
         public static bool operator ==(Object a, Object b) => Alive(a) ? Alive(b) && a.Pointer == b.Pointer : !Alive(b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
     }
 
     public class Behaviour : Object
