@@ -133,8 +133,10 @@ public class CitizenBehaviour : MonoBehaviour
     public int loadCitizensPerFrame = 20;
     public IL.List<NewAIController> updateList = new();
     public IL.List<SceneRecorder> sceneRecorders = new();
+    private const float RoundSeconds = 0.2f;
     internal long rounds, updates, decisions;
     internal int nearPlayer;
+    private float nextRound;
 
     public CitizenBehaviour() => Instance = this;
 
@@ -157,13 +159,17 @@ public class CitizenBehaviour : MonoBehaviour
     }
 
     /// <summary>
-    /// One movement round: citizens in view move every round, the others by their group's period,
-    /// counted from this round's counter and their id. Then who is in view is worked out again.
+    /// A movement round every so often: citizens in view move every round, the others by their
+    /// group's period, counted from this round's counter and their id. Then who is in view is
+    /// worked out again.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
         if (!Game.InPlay) return;
+        SeeAround();
+        if (Time.unscaledTime < nextRound) return;
+        nextRound = Time.unscaledTime + RoundSeconds;
         int counter = frequentTickCounter;
         var all = CityData.Instance.citizenDirectory;
         for (int i = 0; i < all.Count; i++)
@@ -175,7 +181,6 @@ public class CitizenBehaviour : MonoBehaviour
         }
         frequentTickCounter++;
         rounds++;
-        SeeAround();
     }
 
     /// <summary>Who stands where the player can see them now.</summary>
