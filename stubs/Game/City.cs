@@ -33,8 +33,11 @@ public class CityData : MonoBehaviour
         if (cityTiles.Count > 0) PopulationMultiplier();
     }
 
+    /// <summary>A breaker with no object yet is searched for by its id; what is found is kept.</summary>
+    internal Interactable Breaker(ref Interactable kept, int id) => kept ??= FindInteractable(id);
+
     /// <summary>The game's search for an object by id: a walk through the whole directory.</summary>
-    internal Interactable FindInteractable(int id)
+    private Interactable FindInteractable(int id)
     {
         var list = interactableDirectory;
         for (int i = 0; i < list.Count; i++)
@@ -121,25 +124,13 @@ public class NewAddress : NewGameLocation
     internal readonly List<NewRoom> jobPath = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Interactable GetBreakerSecurity()
-    {
-        if (breakerSecurity == null) breakerSecurity = CityData.Instance.FindInteractable(breakerSecurityID);
-        return breakerSecurity;
-    }
+    public Interactable GetBreakerSecurity() => CityData.Instance.Breaker(ref breakerSecurity, breakerSecurityID);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Interactable GetBreakerLights()
-    {
-        if (breakerLights == null) breakerLights = CityData.Instance.FindInteractable(breakerLightsID);
-        return breakerLights;
-    }
+    public Interactable GetBreakerLights() => CityData.Instance.Breaker(ref breakerLights, breakerLightsID);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Interactable GetBreakerDoors()
-    {
-        if (breakerDoors == null) breakerDoors = CityData.Instance.FindInteractable(breakerDoorsID);
-        return breakerDoors;
-    }
+    public Interactable GetBreakerDoors() => CityData.Instance.Breaker(ref breakerDoors, breakerDoorsID);
 
     /// <summary>A company's way from its front room to each of its rooms, for its workers.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -161,25 +152,13 @@ public class NewFloor : Il2CppSystem.Object
     internal readonly List<NewAddress> addresses = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Interactable GetBreakerSecurity()
-    {
-        if (breakerSecurity == null) breakerSecurity = CityData.Instance.FindInteractable(breakerSecurityID);
-        return breakerSecurity;
-    }
+    public Interactable GetBreakerSecurity() => CityData.Instance.Breaker(ref breakerSecurity, breakerSecurityID);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Interactable GetBreakerLights()
-    {
-        if (breakerLights == null) breakerLights = CityData.Instance.FindInteractable(breakerLightsID);
-        return breakerLights;
-    }
+    public Interactable GetBreakerLights() => CityData.Instance.Breaker(ref breakerLights, breakerLightsID);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Interactable GetBreakerDoors()
-    {
-        if (breakerDoors == null) breakerDoors = CityData.Instance.FindInteractable(breakerDoorsID);
-        return breakerDoors;
-    }
+    public Interactable GetBreakerDoors() => CityData.Instance.Breaker(ref breakerDoors, breakerDoorsID);
 }
 
 public class NewRoom : UnityEngine.Object
