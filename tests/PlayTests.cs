@@ -121,8 +121,8 @@ public sealed class PlayTests : IClassFixture<PlayRuns>
     [Fact]
     public void LampShadowsFadeAtTheScaledDistance()
     {
-        var game = Numbers(runs.Options.Reports[0], @"game fade distance (\d+) to (\d+) m");
-        Assert.InRange(Number(PlayRuns.Ended(runs.Options), @"shadows fade at ([\d.]+) m"), game[0] / 2 - 1, game[1] / 2 + 1);
+        double Fade(GameRun r) => Number(PlayRuns.Ended(r), @"shadows fade at ([\d.]+) m");
+        Assert.InRange(Fade(runs.Options) / Fade(runs.On), 0.4, 0.6);
     }
 
     [Fact]
