@@ -83,8 +83,9 @@ namespace SoDLoadFix
                     }
                     var d = decisions[0];
                     if (d != null) d.AITick(false, false);
-                    // The decision may already have removed itself from the list.
-                    if (decisions.Count > 0) decisions.RemoveAt(0);
+                    // The decision may already have removed itself from the list; then the next one
+                    // waiting is first and stays.
+                    if (decisions.Count > 0 && decisions[0]?.Pointer == d?.Pointer) decisions.RemoveAt(0);
                     done++;
                 }
                 if (done >= cap && decisions.Count > 0) capped++;

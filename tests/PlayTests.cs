@@ -78,6 +78,8 @@ public sealed class PlayTests : IClassFixture<PlayRuns>
     {
         Assert.True(Number(runs.On.Reports[0], @"decision budget: ([\d.]+) decisions per frame") > 0);
         Assert.Contains("decision budget: not used yet", runs.Off.Reports[0]);
+        double on = Number(PlayRuns.Ended(runs.On), @"(\d+) decisions;"), off = Number(PlayRuns.Ended(runs.Off), @"(\d+) decisions;");
+        Assert.InRange(on, off * 0.95, off * 1.05);
     }
 
     [Fact]

@@ -93,11 +93,12 @@ public class NewAIController : Behaviour
         CitizenBehaviour.Instance.updateList.Add(this);
     }
 
-    /// <summary>A decision: where to go next, and who was met here.</summary>
+    /// <summary>A decision: where to go next, and who was met here. It takes itself off the to-do list.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AITick(bool forceNewGoal, bool ignoreRepeats)
     {
         queued = false;
+        CitizenBehaviour.Instance.updateList.Remove(this);
         CitizenBehaviour.Instance.decisions++;
         var h = human;
         var here = h.currentRoom;
@@ -151,7 +152,6 @@ public class CitizenBehaviour : MonoBehaviour
         while (done < n && updateList.Count > 0)
         {
             updateList[0].AITick(false, false);
-            updateList.RemoveAt(0);
             done++;
         }
         executionsThisFrame = done;
