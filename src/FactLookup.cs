@@ -180,7 +180,8 @@ internal static class FactLookup
             // The matches are now in the game's own slot, which is what the original
             // compares against, and what it appends is moved back after it returns.
             __state = new State(real, scratch, scratch.Count);
-            lastReal = real;
+            // Above depth zero real is the outer call's short list, not the game's.
+            if (depth == 0) lastReal = real;
             gc.factList = scratch;
             // Raised only after the swap, so the finalizer lowers it exactly when a swap happened.
             depth++;
