@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -28,7 +29,8 @@ namespace SoDLoadFix
             /// </summary>
             public Part(string label) { Label = label; Index = nextIndex++; }
         }
-        private static readonly Dictionary<MethodBase, Part> parts = new Dictionary<MethodBase, Part>();
+        // Worker threads read it while another stores an alias, so it is a concurrent one.
+        private static readonly ConcurrentDictionary<MethodBase, Part> parts = new ConcurrentDictionary<MethodBase, Part>();
         private static readonly List<Part> partList = new List<Part>();
         private static int nextIndex;
         /// <summary>
