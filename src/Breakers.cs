@@ -167,9 +167,8 @@ namespace SoDLoadFix
             // A match means an id that was skipped was in the list after all.
             for (long i = 0; i < size; i++)
             {
-                // These are the same offsets as ArrayFirst and ObjectId.
-                nint n = Marshal.ReadIntPtr(a, 32 + (int)i * IntPtr.Size);
-                if (n != IntPtr.Zero && Marshal.ReadInt32(n, 16) == id) { wrong++; return; }
+                nint n = Marshal.ReadIntPtr(a, ArrayFirst + (int)i * IntPtr.Size);
+                if (n != IntPtr.Zero && Marshal.ReadInt32(n, ObjectId) == id) { wrong++; return; }
             }
         }
 

@@ -602,7 +602,7 @@ namespace SoDLoadFix
         private static string Build(string why)
         {
             var s = new StringBuilder();
-            s.AppendLine($"Faster Loading {"1.2.11"} report, {DateTime.Now:yyyy-MM-dd HH:mm:ss}, written because: {why}");
+            s.AppendLine($"Faster Loading {Plugin.VER} report, {DateTime.Now:yyyy-MM-dd HH:mm:ss}, written because: {why}");
             try { s.AppendLine("game build " + Game.Instance?.buildID); } catch { }
             try { var cd = CityData.Instance; if (cd != null) s.AppendLine($"citizens {cd.citizenDirectory?.Count ?? 0}, rooms {cd.roomDirectory?.Count ?? 0}, objects {cd.interactableDirectory?.Count ?? 0}"); } catch { }
             s.AppendLine("SOD Performance: " + (Compat.Found ? "found (" + Compat.How + ")" : "not found"));

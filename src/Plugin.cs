@@ -269,7 +269,7 @@ public sealed class Plugin : BasePlugin
     /// <summary>The report 10 minutes after arrival was written for this load.</summary>
     private static bool autoDone = false;
     private static bool keysLogged = false;
-    private static float nextLatest = 150f;        // rolling latest.txt copy every 2.5 minutes
+    private static float nextLatest = LatestSeconds;        // rolling latest.txt copy every 2.5 minutes
     private static float checkAgainAt = -1f;
 
     internal static void Tick()
