@@ -32,8 +32,7 @@ internal static class FactLookup
     private static bool playedSinceIndex;
 
     // One stand-in list per nesting depth, kept for the next call that needs one.
-    private static readonly System.Collections.Generic
-        .List<List<Fact>> pool = new();
+    private static readonly System.Collections.Generic.List<List<Fact>> pool = new();
 
     private readonly struct Key : IEquatable<Key>
     {

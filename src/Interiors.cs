@@ -48,7 +48,7 @@ namespace SoDLoadFix
         private static readonly List<(double ms, double spotMs, long calls, double modMs, string name)> slowSpot = new List<(double, double, long, double, string)>();
         private static readonly object slowGate = new object();
         private static readonly List<(double ms, string name)> slowPlace = new List<(double, string)>();
-        private static readonly List<(double ms, string name)> slowDecor = new List<(double, string)> { };
+        private static readonly List<(double ms, string name)> slowDecor = new List<(double, string)>();
         private static int activeDecor;
         private static long activeSum, activeFrames;
         private static long cpuStart;

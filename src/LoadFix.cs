@@ -125,12 +125,10 @@ namespace SoDLoadFix
 
         internal static void Attach(Harmony h)
         {
-            string what = Fixes.Missing(new (Type, string, Type[])[]
-            {
+            string what = Fixes.Missing(
                 (typeof(SideJobController), "JobCreationCheck", null),
                 (typeof(SideJobController), "MotivePass", null),
-                (typeof(CityData), "citizenDirectory", null)
-            });
+                (typeof(CityData), "citizenDirectory", null));
             if (what != null)
             {
                 Fix.Status = "off: the game has no " + what;
@@ -213,7 +211,7 @@ namespace SoDLoadFix
             {
                 CityData.Instance.citizenDirectory = real;
             }
-            catch (Exception e) { Plugin.L.LogError("[LOADFIX] could not put the citizen list back: " + e?.ToString()); }
+            catch (Exception e) { Plugin.L.LogError("[LOADFIX] could not put the citizen list back: " + e); }
             // Cleared even if the restore failed, so End does not try again with the same list.
             swapped = false;
             real = null;

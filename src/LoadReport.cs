@@ -56,9 +56,9 @@ internal static class TreeCheck
                 while (en.MoveNext())
                 {
                     var kv = en.Current;
-                    // The cast uses Unity's equality, so a destroyed room counts as missing.
-                    // Missing rooms are written as -2.
-                    int other = (UnityEngine.Object)kv.Key != (UnityEngine.Object)null ? kv.Key.roomID : -2;
+                    // Unity's equality counts a destroyed room as missing. Missing rooms are
+                    // written as -2.
+                    int other = kv.Key != null ? kv.Key.roomID : -2;
                     var list = kv.Value;
                     if (list == null) continue;
                     for (int i = 0; i < list.Count; i++)
@@ -86,7 +86,7 @@ internal static class TreeCheck
                 var e = set.GetEnumerator();
                 // The set index in the prefix keeps an adjacent room apart from the same room in
                 // the above set.
-                while (e.MoveNext()) { NewRoom o = e.Current; checks.Add("s" + i + ":" + (((UnityEngine.Object)o != (UnityEngine.Object)null) ? o.roomID : -2)); }
+                while (e.MoveNext()) { NewRoom o = e.Current; checks.Add("s" + i + ":" + (o != null ? o.roomID : -2)); }
             }
             roomLines.Add(string.Format("{0} {1} {2:x16} {3} {4:x16} {5} {6:x16}", room.roomID, all.Count, Fingerprint(all), shared.Count, Fingerprint(shared), checks.Count, Fingerprint(checks)));
         }

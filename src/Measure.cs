@@ -15,7 +15,7 @@ namespace SoDLoadFix
 {
     // Measuring mode: off unless switched on. Splits every frame time into parts, so a test
     // can show where the game's time goes instead of one frame time.
-    internal static partial class Measure
+    internal static class Measure
     {
         /// <summary>
         /// Set by the caller; while false, Frame only keeps AvgFrame up to date and the report
@@ -271,7 +271,8 @@ namespace SoDLoadFix
             Add(h, typeof(CitizenBehaviour), "LateUpdate", "citizen movement");
             Add(h, typeof(CitizenBehaviour), "GameWorldCheck", "game world check");
             Add(h, typeof(ObjectPoolingController), "LateUpdate", "object and room content loading");
-            Add(h, typeof(NewRoom), "LoadRoomStuff", "room content (furniture)");            Add(h, typeof(NewRoom), "SetVisible", "rooms shown and hidden");
+            Add(h, typeof(NewRoom), "LoadRoomStuff", "room content (furniture)");
+            Add(h, typeof(NewRoom), "SetVisible", "rooms shown and hidden");
             Add(h, typeof(GenerationController), "LoadGeometryRoom", "room geometry");
             Add(h, typeof(GeometryCullingController), "Update", "room visibility queue");
             Add(h, typeof(GeometryCullingController), "UpdateCullingForRoom", "visibility on room change");

@@ -21,7 +21,7 @@ using UnityEngine;
 
 namespace SoDLoadFix;
 
-internal static partial class RepeatChecks
+internal static class RepeatChecks
 {
     internal static bool Verify;
     internal static bool Direct;
