@@ -172,8 +172,8 @@ internal static class FactLookup
             {
                 if (!info.Duplicates && index.TryGetValue(new Key(info.Id, from, to), out nint hit))
                 { scratch.Add(new Fact(hit)); Hits++; }
-                if (!info.Reverse && index.TryGetValue(new Key(info.Id, to, from), out nint rev2))
-                { scratch.Add(new Fact(rev2)); Hits++; }
+                if (!info.Reverse && index.TryGetValue(new Key(info.Id, to, from), out nint reverseHit))
+                { scratch.Add(new Fact(reverseHit)); Hits++; }
             }
 
             // The matches are now in the game's own slot, which is what the original

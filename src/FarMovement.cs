@@ -162,14 +162,14 @@ namespace SoDLoadFix
             rebuild = false;
             // The entries are built through the game's Count and indexer, not the raw size.
             n = list.Count;
-            var es = new IntPtr[n];
+            var ptrs = new IntPtr[n];
             var keep = new List<Entry>(n);
             for (int i = 0; i < n; i++)
             {
                 var c = list[i];
                 if (c == null) continue;
-                // A null citizen stays zero in es, so the next comparison matches the same list.
-                es[i] = c.Pointer;
+                // A null citizen stays zero in ptrs, so the next comparison matches the same list.
+                ptrs[i] = c.Pointer;
                 var ai = c.ai;
                 if (ai == null) continue;
                 keep.Add(new Entry { Cit = c, Ai = ai, CitPtr = c.Pointer, AiPtr = ai.Pointer,
@@ -181,7 +181,7 @@ namespace SoDLoadFix
             (listed, listedBefore) = (listedBefore, listed);
             listed.Clear();
             foreach (var e in entries) listed.Add(e.AiPtr);
-            builtPtrs = es;
+            builtPtrs = ptrs;
             builtFrom = list.Pointer;
             rebuilds++;
             return true;

@@ -231,8 +231,7 @@ namespace SoDLoadFix
                 Interlocked.Decrement(ref activeDecor);
                 double dms = elapsed * 1000.0 / Stopwatch.Frequency;
                 double sms = curSpot * 1000.0 / Stopwatch.Frequency;
-                // Only decor calls whose spot searches add up to 200 ms or more are kept. With a
-                // frequency of 10,000,000, 2,500,000 ticks is 250 ms.
+                // Only decor calls whose spot searches add up to 200 ms or more are kept.
                 if (sms >= 200)
                 {
                     string text = Describe(__args != null && __args.Length > 0 ? __args[0] : null);
@@ -356,7 +355,7 @@ namespace SoDLoadFix
             LightInteriors.Addresses = LightInteriors.Kept = LightInteriors.Trimmed = 0;
         }
 
-        private static double S(long ticks) => ticks / (double)Stopwatch.Frequency;
+        private static double Seconds(long ticks) => ticks / (double)Stopwatch.Frequency;
         private static long Cpu()
         {
             try { return System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime.Ticks; }
@@ -367,13 +366,13 @@ namespace SoDLoadFix
         {
             try
             {
-                double total = S(Stopwatch.GetTimestamp() - stageStart);
+                double total = Seconds(Stopwatch.GetTimestamp() - stageStart);
                 // Time on the main thread and summed over the worker
                 // threads, one line each.
                 var main = partList.Where(p => p.MainCalls > 0).OrderByDescending(p => p.MainTicks)
-                    .Select(p => $"{p.Label.Trim()} {S(p.MainTicks):0.0} s/{p.MainCalls}");
+                    .Select(p => $"{p.Label.Trim()} {Seconds(p.MainTicks):0.0} s/{p.MainCalls}");
                 var threads = partList.Where(p => p.ThreadCalls > 0).OrderByDescending(p => p.ThreadTicks)
-                    .Select(p => $"{p.Label.Trim()} {S(p.ThreadTicks):0.0} s/{p.ThreadCalls}");
+                    .Select(p => $"{p.Label.Trim()} {Seconds(p.ThreadTicks):0.0} s/{p.ThreadCalls}");
                 // The worst frame is held in ms and shown in seconds.
                 Plugin.L.LogInfo($"[LOADFIX] interiors {when}: {total:0} s, {frames} frames (worst {worstFrameMs/1000:0.0} s, {longFrames} over 1 s)");
                 Plugin.L.LogInfo($"[LOADFIX] interiors main thread: {string.Join(", ", main)}");
@@ -381,7 +380,7 @@ namespace SoDLoadFix
                 // What the worker threads got to work with: the threads the
                 // game allows, how many decor calls ran at once, and the
                 // process cpu time next to the stage's own time.
-                double cpu = (Cpu() - cpuStart) / 1e7, decorS = partList.Where(p => p.Decor || p.Label == "address geometry").Sum(p => S(p.ThreadTicks));
+                double cpu = (Cpu() - cpuStart) / 1e7, decorS = partList.Where(p => p.Decor || p.Label == "address geometry").Sum(p => Seconds(p.ThreadTicks));
                 Plugin.L.LogInfo($"[LOADFIX] interiors use: game threads allowed {Game.Instance?.maxThreads}, decor calls running at once {(activeFrames > 0 ? (double)activeSum / activeFrames : 0):0.0} on average, decor and geometry time summed {decorS:0} s, process cpu {cpu:0} s = {(total > 0 ? cpu / total : 0):0.0} cores; il2cpp gc {GcCount()}");
                 if (LightInteriors.On)
                     Plugin.L.LogInfo($"[LOADFIX] interiors lighter: {LightInteriors.Addresses} empty addresses, {LightInteriors.Trimmed} loose objects left out, {LightInteriors.Kept} kept");

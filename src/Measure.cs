@@ -647,9 +647,9 @@ namespace SoDLoadFix
             foreach (var h in worst) s.AppendLine($"   at {h.At,7:0} s: {h.Ms,7:0} ms, fixes {(h.FixesOn ? "on " : "off")}{(h.Collected ? ", garbage collection" : "")}: {h.Text}");
             s.AppendLine();
             s.AppendLine("== last load: time in timed parts and other mods' patches per stage (0.5 s or more)");
-            var hp = StageTop(0.5).Take(30).ToList();
-            if (hp.Count == 0) s.AppendLine("   none (mods are timed from the first load of the session on)");
-            foreach (var x in hp) s.AppendLine($"   {x.stage,-22} {x.sec,8:0.0} s  {x.part.Trim()}");
+            var top = StageTop(0.5).Take(30).ToList();
+            if (top.Count == 0) s.AppendLine("   none (mods are timed from the first load of the session on)");
+            foreach (var x in top) s.AppendLine($"   {x.stage,-22} {x.sec,8:0.0} s  {x.part.Trim()}");
             return s.ToString();
         }
     }

@@ -375,8 +375,8 @@ public sealed class Plugin : BasePlugin
         Part("facts", FactLookup.Settle);
         Part("interaction", () => { var ic = InteractionController.Instance;
             if (ic == null) return "no interaction controller";
-            var done = ic.lockedInInteraction;
-            return $"interaction mode {ic.interactionMode}, dialog {ic.dialogMode}, locked in {(done != null ? done.name : "nothing")}, action running {ic.activeInteractionAction}, looking at something {ic.lookingAtInteractable}"; });
+            var locked = ic.lockedInInteraction;
+            return $"interaction mode {ic.interactionMode}, dialog {ic.dialogMode}, locked in {(locked != null ? locked.name : "nothing")}, action running {ic.activeInteractionAction}, looking at something {ic.lookingAtInteractable}"; });
         Part("input", () => { var inp = InputController.Instance;
             return inp == null ? "no input controller" : $"input {inp.enableInput}"; });
         Part("player", () => { var pl = Player.Instance;

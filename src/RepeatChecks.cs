@@ -83,10 +83,10 @@ internal static class RepeatChecks
             // The delegate is kept in a static field so the garbage collector cannot reclaim it
             // while native code still calls through the hook.
             detourFn = Question;
-            Type tooling = typeof(BepInEx.Unity.IL2CPP.IL2CPPChainloader).Assembly.GetType("BepInEx.Unity.IL2CPP.Hook.INativeDetour");
+            Type nativeDetour = typeof(BepInEx.Unity.IL2CPP.IL2CPPChainloader).Assembly.GetType("BepInEx.Unity.IL2CPP.Hook.INativeDetour");
             MethodInfo create = null;
-            if (tooling != null)
-                foreach (var m in tooling.GetMethods(BindingFlags.Public | BindingFlags.Static))
+            if (nativeDetour != null)
+                foreach (var m in nativeDetour.GetMethods(BindingFlags.Public | BindingFlags.Static))
                     if (m.Name == "CreateAndApply" && m.IsGenericMethodDefinition && m.GetParameters().Length == 3) create = m;
             if (create == null) { Plugin.L.LogInfo("[LOADFIX] repeat checks: no direct hook (hook maker not found), using the old way"); return false; }
             var feed = new object[] { methodInfo, detourFn, null };

@@ -324,20 +324,20 @@ internal static class RoomCache
             var tree = r.cullingTree;
             if (tree == null) return;
 
-            var havingSet = new List<(int Index, int Id, Il2CppSystem.Collections.Generic.List<NewRoom.CullTreeEntry> List)>();
+            var others = new List<(int Index, int Id, Il2CppSystem.Collections.Generic.List<NewRoom.CullTreeEntry> List)>();
             foreach (var kv in tree)
             {
                 // Empty values are skipped without being counted as left out.
                 if (kv.Value == null) continue;
                 if (kv.Key == null || !indexOf.TryGetValue(kv.Key.Pointer, out var j)) { leftOut++; continue; }
-                havingSet.Add((j, kv.Key.roomID, kv.Value));
+                others.Add((j, kv.Key.roomID, kv.Value));
             }
 
             // The order of these writes must match the reads in Restore exactly.
             b.Write(i);
             b.Write(r.roomID);
-            b.Write(havingSet.Count);
-            foreach (var (j, id, list) in havingSet)
+            b.Write(others.Count);
+            foreach (var (j, id, list) in others)
             {
                 b.Write(j);
                 b.Write(id);
